@@ -1,0 +1,12 @@
+using System.Drawing.Text;
+
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        // Must run before the first window is created, or it throws.
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
