@@ -7,6 +7,8 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // Must run before the first window is created, or it throws.
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }
