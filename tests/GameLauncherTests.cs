@@ -1,5 +1,9 @@
 using Xunit;
 
+// Under Mono, test classes run in parallel now and then miss the launcher's dllmap for DestroyIcon
+// (EntryPointNotFoundException), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Fable2PubGames.Launcher.Tests;
 
 public class GameLauncherTests
