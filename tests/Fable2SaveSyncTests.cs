@@ -9,6 +9,8 @@ public class Fable2SaveSyncTests
     private readonly string source = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     private readonly string target = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
+    private string TargetSave => Path.Combine(target, "E0000001", "4D5307F1", "hero1", "save.dat");
+
     private static string Write(string root, string relativePath, string content, int minutesAgo)
     {
         var path = Path.Combine(root, "E0000001", "4D5307F1", relativePath);
@@ -49,7 +51,7 @@ public class Fable2SaveSyncTests
         Assert.Equal(new SaveSyncResult(2, 1, 1), result);
         Assert.Equal(string.Format(Hero, "played"), File.ReadAllText(pulledBack));
         Assert.Equal(string.Format(Hero, "edited"), File.ReadAllText(overwritten));
-        Assert.Equal("save", File.ReadAllText(Path.Combine(target, "E0000001", "4D5307F1", "hero1", "save.dat")));
+        Assert.Equal("save", File.ReadAllText(TargetSave));
         Assert.True(File.Exists(targetOnly));
         Assert.Equal(string.Format(Hero, "old"), File.ReadAllText(Assert.Single(Backups())));
     }
@@ -65,7 +67,7 @@ public class Fable2SaveSyncTests
 
         Assert.Equal(string.Format(Hero, "old"), File.ReadAllText(sourceBridge));
         Assert.Empty(Backups());
-        Assert.False(File.Exists(Path.Combine(target, "E0000001", "4D5307F1", "hero1", "save.dat")));
+        Assert.False(File.Exists(TargetSave));
     }
 
     [Fact]
@@ -80,6 +82,6 @@ public class Fable2SaveSyncTests
         Assert.Equal(new SaveSyncResult(1, 1, 1), result);
         Assert.Equal(string.Format(Hero, "played"), File.ReadAllText(sourceBridge));
         Assert.Equal(string.Format(Hero, "old"), File.ReadAllText(Assert.Single(Backups())));
-        Assert.False(File.Exists(Path.Combine(target, "E0000001", "4D5307F1", "hero1", "save.dat")));
+        Assert.False(File.Exists(TargetSave));
     }
 }
