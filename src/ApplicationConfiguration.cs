@@ -1,5 +1,3 @@
-using System.Drawing.Text;
-
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
