@@ -147,13 +147,12 @@ internal static class Fable2SaveSync
         if (firstSize != secondSize)
             return false;
 
-        using var hashAlgorithm = SHA256.Create();
-        using var otherHashAlgorithm = SHA256.Create();
+        using var sha256 = SHA256.Create();
         using var firstStream = File.OpenRead(first);
         using var secondStream = File.OpenRead(second);
 
-        var firstHash = hashAlgorithm.ComputeHash(firstStream);
-        var secondHash = otherHashAlgorithm.ComputeHash(secondStream);
+        var firstHash = sha256.ComputeHash(firstStream);
+        var secondHash = sha256.ComputeHash(secondStream);
 
         return firstHash.SequenceEqual(secondHash);
     }
