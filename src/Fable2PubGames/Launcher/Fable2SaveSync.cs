@@ -170,8 +170,8 @@ internal static class Fable2SaveSync
     private static string CreateBackupRoot(string savesRoot)
     {
         var name = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
-        // Backups sit at backups/<timestamp>/..., so FindTitleDirectories never takes this folder
-        // for an xuid.
+        // Backups sit at pubgames-sync-backups/<timestamp>/..., so FindTitleDirectories never
+        // takes this folder for an xuid.
         var path = Path.Combine(savesRoot, "pubgames-sync-backups", name);
         Directory.CreateDirectory(path);
         return path;
